@@ -52,6 +52,7 @@ public class BuildingProtection : BaseUnityPlugin
 
 		serverConfigLocked = config("0 - General", "Force Server Configs", true,
 			"Force server config to clients\nNOTE: This plugin does almost nothing when playing on a server that doesn't have it installed\nThis includes connecting to another player's game. It is required on all clients to work");
+		_ = ConfigSync.AddLockingConfigEntry(serverConfigLocked);
 
 		DisableAdmin = config("1 - ServerOptions", "Disable Admins", false,
 			"Allows server to disable admin's ability to toggle protected building\n" +

@@ -45,7 +45,7 @@ public class TerminalPatches
 						BuildingProtection.CreatorID = Game.instance.GetPlayerProfile().GetPlayerID();
 						__instance.AddString("<color=lightblue>Protected building is</color> <color=red>Disabled</color>");
 						Player localPlayer = Player.GetPlayer(Game.instance.GetPlayerProfile().GetPlayerID());
-						Chat.instance.AddInworldText(null, 8008135L, localPlayer.transform.localPosition, Talker.Type.Normal, "", "Protected build mode Disbled");
+						Chat.instance.AddInworldText(null, 8008135L, localPlayer.transform.localPosition, Talker.Type.Normal, "", "Protected build mode Disabled");
 					}
 					else
 					{
