@@ -273,7 +273,7 @@ public class Hud : MonoBehaviour
 
 public class Talker
 {
-	public enum Type { Whisper, Normal, Shout }
+	public enum Type { Normal }
 }
 
 public class Terminal : MonoBehaviour
