@@ -233,7 +233,14 @@ public class ZNet
 			Console.WriteLine($"Server listening on port {port}");
 			return;
 		}
-		OnNewConnection(new ZNetPeer(new ZSocket(new TcpClient("127.0.0.1", port), hostName)));
+		try
+		{
+			OnNewConnection(new ZNetPeer(new ZSocket(new TcpClient("127.0.0.1", port), hostName)));
+		}
+		catch (SocketException)
+		{
+			Console.WriteLine($"Connection failed: no server on port {port}");
+		}
 	}
 
 	public bool IsServer() => server;

@@ -52,9 +52,9 @@ public class ZDO
 	public void Set(int hash, long value) => values[hash] = value;
 	public void Set(string name, float value) => values[GetHash(name)] = value;
 	public void Set(string name, bool value) => values[GetHash(name)] = value;
-	public long GetLong(int hash, long defaultValue = 0L) => values.TryGetValue(hash, out object? v) ? (long)v : defaultValue;
+	public long GetLong(int hash) => values.TryGetValue(hash, out object? v) ? (long)v : 0L;
 	public float GetFloat(string name, float defaultValue = 0f) => values.TryGetValue(GetHash(name), out object? v) ? (float)v : defaultValue;
-	public bool GetBool(string name, bool defaultValue = false) => values.TryGetValue(GetHash(name), out object? v) && (bool)v;
+	public bool GetBool(string name) => values.TryGetValue(GetHash(name), out object? v) && (bool)v;
 }
 
 public class ZNetView : MonoBehaviour

@@ -69,12 +69,12 @@ namespace ServerSync
         }
 
         /// <summary>
-        /// A change on the server goes to every peer. A client's own change while the server's value
+        /// A change of a synchronized entry on the server goes to every peer. A client's own change while the server's value
         /// is in force is kept as its local value, and the server's value stays.
         /// </summary>
         private void OnSettingChanged(OwnConfigEntryBase entry)
         {
-            if (applyingServerValues)
+            if (applyingServerValues || !entry.SynchronizedConfig)
                 return;
             if (serverValues.TryGetValue(entry, out string? serverValue))
             {
