@@ -13,7 +13,7 @@ namespace BuildingProtection
     {
         // client disconnects from server
         [HarmonyPatch(typeof(ZNet), nameof(ZNet.Disconnect))]
-        private static class ClientResetPatches
+        private static class ResetOnDisconnect
         {
             /// <summary>
             /// The dedicated check comes first so the reset, which reads the local player profile,
@@ -37,7 +37,7 @@ namespace BuildingProtection
 
         // client quits or select new med
         [HarmonyPatch(typeof(Game), nameof(Game.Logout))]
-        private static class ClientResetPatches2
+        private static class ResetOnLogout
         {
             private static void Prefix()
             {
@@ -57,7 +57,7 @@ namespace BuildingProtection
 
         // client receives an error from the server
         [HarmonyPatch(typeof(ZNet), nameof(ZNet.RPC_Error))]
-        private static class ClientResetPatches3
+        private static class ResetOnError
         {
             /// <summary>
             /// An error from the server also clears the grant and the mode.
@@ -78,7 +78,7 @@ namespace BuildingProtection
 
         // network shuts down
         [HarmonyPatch(typeof(ZNet), nameof(ZNet.Shutdown))]
-        private static class ClientResetPatches4
+        private static class ResetOnShutdown
         {
             /// <summary>
             /// The reset repeats on network shutdown; running it twice leaves the same values.
