@@ -29,7 +29,7 @@ public class PiecePatches
 	}
 
 	[HarmonyPatch(typeof(WearNTear), nameof(WearNTear.Repair))]
-	private static class WearNTearRepairPrefix
+	private static class WearNTearRepairPostfix
 	{
 		private static void Postfix(ref WearNTear __instance)
 		{
@@ -47,7 +47,7 @@ public class PiecePatches
 	}
 
 	[HarmonyPatch(typeof(Hud), nameof(Hud.UpdateCrosshair))]
-	private static class HudUpdateCrosshairpostfix
+	private static class HudUpdateCrosshairPostfix
 	{
 		private static void Postfix(ref Hud __instance, ref Player player)
 		{
@@ -131,7 +131,7 @@ public class PiecePatches
 	}
 
 	[HarmonyPatch(typeof(WearNTear), nameof(WearNTear.UpdateWear))]
-	private static class WearNTearRPCUpdateWearPatch
+	private static class WearNTearUpdateWearPatch
 	{
 		private static bool Prefix(ref WearNTear __instance)
 		{
@@ -183,7 +183,7 @@ public class PiecePatches
 	}
 
 	[HarmonyPatch(typeof(Player), nameof(Player.RemovePiece))]
-	private static class PlayerRemovePiecePatch
+	private static class PlayerRemovePiecePrefix
 	{
 		private static void Prefix(ref Player __instance)
 		{
