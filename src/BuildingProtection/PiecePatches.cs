@@ -52,17 +52,16 @@ public class PiecePatches
 		private static void Postfix(ref Hud __instance, ref Player player)
 		{
 			Piece hoveringPiece = player.GetHoveringPiece();
-			if ((bool)hoveringPiece && hoveringPiece.m_nview.IsValid())
+			if (hoveringPiece && hoveringPiece.m_nview.IsValid())
 			{
 				bool isProtected = hoveringPiece.m_nview.GetZDO().GetBool("protected");
 				WearNTear component = hoveringPiece.GetComponent<WearNTear>();
-				if ((bool)component & isProtected)
+				if (component && isProtected)
 				{
-					Color color = new(0.0f, 0.66f, 1f);
-					__instance.m_pieceHealthBar.SetColor(color);
+					__instance.m_pieceHealthBar.SetColor(new Color(0.0f, 0.66f, 1f));
 				}
 
-				if ((bool)component && !isProtected)
+				if (component && !isProtected)
 				{
 					__instance.m_pieceHealthBar.SetColor(Color.yellow);
 				}
@@ -82,7 +81,7 @@ public class PiecePatches
 				{
 					__instance.UseStamina(-rightItem.m_shared.m_attack.m_attackStamina);
 				}
-				if (rightItem.m_durability != 100.0)
+				if (rightItem.m_durability != 100f)
 				{
 					rightItem.m_durability = 100f;
 				}
@@ -102,7 +101,7 @@ public class PiecePatches
 				{
 					__instance.UseStamina(-rightItem.m_shared.m_attack.m_attackStamina);
 				}
-				if (rightItem.m_durability != 100.0)
+				if (rightItem.m_durability != 100f)
 				{
 					rightItem.m_durability = 100f;
 				}
@@ -122,7 +121,7 @@ public class PiecePatches
 				{
 					__instance.UseStamina(-rightItem.m_shared.m_attack.m_attackStamina);
 				}
-				if (rightItem.m_durability != 100.0)
+				if (rightItem.m_durability != 100f)
 				{
 					rightItem.m_durability = 100f;
 				}
@@ -144,7 +143,7 @@ public class PiecePatches
 	{
 		private static bool Prefix(ref WearNTear __instance)
 		{
-			return (!__instance.m_nview.IsValid() || !__instance.m_nview.GetZDO().GetBool("protected")) && (__instance.m_createTime < 0f || Time.time - __instance.m_createTime > 30.0);
+			return (!__instance.m_nview.IsValid() || !__instance.m_nview.GetZDO().GetBool("protected")) && (__instance.m_createTime < 0f || Time.time - __instance.m_createTime > 30f);
 		}
 	}
 
@@ -167,18 +166,7 @@ public class PiecePatches
 	{
 		private static bool Prefix(ref WearNTear __instance)
 		{
-			long num = __instance.m_nview.GetZDO().GetLong(Piece.m_creatorHash);
-			if (num != 8008135L)
-			{
-				return true;
-			}
-
-			if (num == 8008135L)
-			{
-				return false;
-			}
-
-			return true;
+			return __instance.m_nview.GetZDO().GetLong(Piece.m_creatorHash) != 8008135L;
 		}
 	}
 
@@ -190,7 +178,7 @@ public class PiecePatches
 			if (Physics.Raycast(GameCamera.instance.transform.position, GameCamera.instance.transform.forward, out RaycastHit hitInfo, 50f, __instance.m_removeRayMask) && Vector3.Distance(hitInfo.point, __instance.m_eye.position) < __instance.m_maxPlaceDistance)
 			{
 				Piece componentInParent = hitInfo.collider.GetComponentInParent<Piece>();
-				if ((bool)componentInParent && !componentInParent.m_canBeRemoved && componentInParent.m_nview.GetZDO().GetLong(Piece.m_creatorHash) == 8008135L && BuildingProtection.Protect)
+				if (componentInParent && !componentInParent.m_canBeRemoved && componentInParent.m_nview.GetZDO().GetLong(Piece.m_creatorHash) == 8008135L && BuildingProtection.Protect)
 				{
 					componentInParent.m_canBeRemoved = true;
 				}
@@ -203,7 +191,7 @@ public class PiecePatches
 	{
 		private static void Postfix(ref Piece __instance)
 		{
-			if (!(__instance.m_nview == null) && __instance.m_nview.IsValid() && __instance.m_nview.GetZDO().GetBool("protected"))
+			if (__instance.m_nview != null && __instance.m_nview.IsValid() && __instance.m_nview.GetZDO().GetBool("protected"))
 			{
 				__instance.m_targetNonPlayerBuilt = false;
 				__instance.m_canBeRemoved = false;
@@ -229,10 +217,10 @@ public class PiecePatches
 	{
 		private static bool Prefix(ref Piece __instance)
 		{
-			long num = __instance.GetCreator();
+			long creatorID = __instance.GetCreator();
 			if (__instance.m_nview.IsValid())
 			{
-				num = __instance.m_nview.GetZDO().GetLong(Piece.m_creatorHash);
+				creatorID = __instance.m_nview.GetZDO().GetLong(Piece.m_creatorHash);
 			}
 
 			if (BuildingProtection.CreatorSwitch)
@@ -241,17 +229,7 @@ public class PiecePatches
 				return true;
 			}
 
-			if (num != 8008135L && num != 0L)
-			{
-				return true;
-			}
-
-			if (num == 8008135L || num == 0L)
-			{
-				return false;
-			}
-
-			return true;
+			return creatorID != 8008135L && creatorID != 0L;
 		}
 	}
 
@@ -260,7 +238,7 @@ public class PiecePatches
 	{
 		private static void Postfix(ref Piece __instance)
 		{
-			if (!(__instance.m_nview == null))
+			if (__instance.m_nview != null)
 			{
 				if (BuildingProtection.Protect)
 				{
