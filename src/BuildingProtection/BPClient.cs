@@ -33,7 +33,7 @@ namespace BuildingProtection
             }
             // The mode changes only after AdminSync has set isAdmin. Otherwise the player sees
             // Denied and the state stays as it was.
-            if (BuildingProtection.isAdmin == true)
+            if (BuildingProtection.isAdmin)
             {
                 BuildingProtection.Protect = true;
                 // Fixed creator ID while protected mode is on. ProtectOffSync and the reset
@@ -44,7 +44,7 @@ namespace BuildingProtection
                 var player = Player.GetPlayer(Game.instance.GetPlayerProfile().GetPlayerID());
                 // The in-world text appears at the local player's position, with the same fixed ID
                 // as the talker.
-                Chat.instance.AddInworldText(null, 8008135L, player.transform.localPosition, global::Talker.Type.Normal, "", "Protected build mode Enabled");
+                Chat.instance.AddInworldText(null, 8008135L, player.transform.localPosition, Talker.Type.Normal, "", "Protected build mode Enabled");
                 return;
             }
                 BuildingProtection.Log.LogInfo("Protected building denied. You are not permitted.");
@@ -57,14 +57,14 @@ namespace BuildingProtection
             {
                 return;
             }
-            if (BuildingProtection.isAdmin == true)
+            if (BuildingProtection.isAdmin)
             {
                 BuildingProtection.Protect = false;
                 BuildingProtection.CreatorID = Game.instance.GetPlayerProfile().GetPlayerID();
                 BuildingProtection.Log.LogInfo("Protected building disabled");
                 Chat.m_instance.AddString("Server", "<color=lightblue>Protected building</color> <color=red>Disabled</color>", Talker.Type.Normal);
                 var player = Player.GetPlayer(Game.instance.GetPlayerProfile().GetPlayerID());
-                Chat.instance.AddInworldText(null, 8008135L, player.transform.localPosition, global::Talker.Type.Normal, "", "Protected build mode Disabled");
+                Chat.instance.AddInworldText(null, 8008135L, player.transform.localPosition, Talker.Type.Normal, "", "Protected build mode Disabled");
                 return;
             }
                 BuildingProtection.Log.LogInfo("Protected building denied. You are not permitted.");

@@ -42,9 +42,9 @@ public class BPServer
 				BuildingProtection.Log.LogInfo("Permitted Player Detected: SteamID: " + stringID + ", " +
 				                               "PlayerName: " + peer.m_playerName + 
 				                               " [Protected Building access granted]");
-				ZPackage zpackage1 = new();
-				zpackage1.Write(stringID);
-				ZRoutedRpc.instance.InvokeRoutedRPC(sender, "AdminSync", zpackage1);
+				ZPackage zpackage = new();
+				zpackage.Write(stringID);
+				ZRoutedRpc.instance.InvokeRoutedRPC(sender, "AdminSync", zpackage);
 				return;
 			}
 
@@ -75,9 +75,9 @@ public class BPServer
 		}
 		else
 		{
-			ZPackage zpackage2 = new();
-			zpackage2.Write("You aren't an Admin.");
-			ZRoutedRpc.instance.InvokeRoutedRPC(sender, "ErrorMsg", zpackage2);
+			ZPackage zpackage = new();
+			zpackage.Write("You aren't an Admin.");
+			ZRoutedRpc.instance.InvokeRoutedRPC(sender, "ErrorMsg", zpackage);
 		}
 	}
 
@@ -129,15 +129,15 @@ public class BPServer
 			}
 
 			BuildingProtection.Log.LogInfo("Protected building enabled on: SteamID: " + stringID + ", PlayerName: " + peer.m_playerName);
-			ZPackage zpackage1 = new();
-			zpackage1.Write(stringID);
-			ZRoutedRpc.instance.InvokeRoutedRPC(sender, "ProtectOnSync", zpackage1);
+			ZPackage syncPackage = new();
+			syncPackage.Write(stringID);
+			ZRoutedRpc.instance.InvokeRoutedRPC(sender, "ProtectOnSync", syncPackage);
 		}
 		else
 		{
-			ZPackage zpackage2 = new();
-			zpackage2.Write("NULL peer info issue detected. [Protection request denied]");
-			ZRoutedRpc.instance.InvokeRoutedRPC(sender, "ErrorMsg", zpackage2);
+			ZPackage zpackage = new();
+			zpackage.Write("NULL peer info issue detected. [Protection request denied]");
+			ZRoutedRpc.instance.InvokeRoutedRPC(sender, "ErrorMsg", zpackage);
 		}
 	}
 
@@ -189,15 +189,15 @@ public class BPServer
 			}
 
 			BuildingProtection.Log.LogInfo("Protected building disabled on: SteamID: " + stringID + ", PlayerName: " + peer.m_playerName);
-			ZPackage zpackage1 = new();
-			zpackage1.Write(stringID);
-			ZRoutedRpc.instance.InvokeRoutedRPC(sender, "ProtectOffSync", zpackage1);
+			ZPackage syncPackage = new();
+			syncPackage.Write(stringID);
+			ZRoutedRpc.instance.InvokeRoutedRPC(sender, "ProtectOffSync", syncPackage);
 		}
 		else
 		{
-			ZPackage zpackage2 = new();
-			zpackage2.Write("NULL peer info issue detected. [Protection request denied]");
-			ZRoutedRpc.instance.InvokeRoutedRPC(sender, "ErrorMsg", zpackage2);
+			ZPackage zpackage = new();
+			zpackage.Write("NULL peer info issue detected. [Protection request denied]");
+			ZRoutedRpc.instance.InvokeRoutedRPC(sender, "ErrorMsg", zpackage);
 			return;
 		}
 	}

@@ -17,7 +17,7 @@ public class GameStartPatches
 				ZRoutedRpc.instance.Register<ZPackage>("ProtectOnRequest", BPServer.ProtectOnRequest);
 				ZRoutedRpc.instance.Register<ZPackage>("ProtectOffRequest", BPServer.ProtectOffRequest);
 			}
-			else if (!ZNet.instance.IsServer())
+			else
 			{
 				ZRoutedRpc.instance.Register<ZPackage>("AdminSync", BPClient.AdminSync);
 				ZRoutedRpc.instance.Register<ZPackage>("ProtectOnSync", BPClient.ProtectOnSync);
